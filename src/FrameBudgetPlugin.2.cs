@@ -713,10 +713,65 @@ namespace ValheimFrameBudget
         }
     }
 
+    // UpdateTeleport waits a flat 2 s before moving the player and 8 s more on a distant
+    // teleport, and gives up on a missing floor at once unless the teleport is distant. The
+    // two waits become TeleportGates.FloorGrace and DistantGate, and the read of
+    // m_distantTeleport in the give-up test after the floor search becomes KeepWaiting.
+    [HarmonyPatch(typeof(Player), "UpdateTeleport")]
+    internal static class Patch_Player_UpdateTeleport_Gates
+    {
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            List<CodeInstruction> code = new List<CodeInstruction>(instructions);
+            Gate(code, TeleportGates.VanillaFloorGate, "FloorGrace", "floor gate");
+            Gate(code, TeleportGates.VanillaDistantGate, "DistantGate", "distant gate");
+            GuardAbort(code);
+            return code;
+        }
+
+        // Each gate is replaced only where its literal appears exactly once.
+        static void Gate(List<CodeInstruction> code, float value, string hookName, string what)
+        {
+            int found = TeleportGates.Count(code, value);
+            if (found != 1 || !TeleportGates.Replace(code, value, hookName))
+                FrameBudgetPlugin.Log.LogError("[portal] expected one " + value + " s " + what + " in UpdateTeleport, found " + found + "; " + what + " unchanged");
+        }
+
+        static void GuardAbort(List<CodeInstruction> code)
+        {
+            System.Reflection.FieldInfo distant = AccessTools.Field(typeof(Player), "m_distantTeleport");
+            System.Reflection.MethodInfo keepWaiting = AccessTools.Method(typeof(TeleportGates), "KeepWaiting");
+            System.Reflection.MethodInfo findFloor = AccessTools.Method(typeof(ZoneSystem), "FindFloor");
+            System.Reflection.MethodInfo floorReady = AccessTools.Method(typeof(ArrivalFloor), "FloorReady");
+            if (distant == null || keepWaiting == null)
+            {
+                FrameBudgetPlugin.Log.LogError("[portal] Player.m_distantTeleport unavailable; give-up test unchanged");
+                return;
+            }
+            // The floor search is FindFloor, or FloorReady once the arrival floor patch has
+            // replaced it; only reads after it belong to the give-up test.
+            int floor = code.FindIndex(ins => (ins.opcode == System.Reflection.Emit.OpCodes.Call || ins.opcode == System.Reflection.Emit.OpCodes.Callvirt)
+                && (ins.operand as System.Reflection.MethodInfo == findFloor || ins.operand as System.Reflection.MethodInfo == floorReady));
+            List<CodeInstruction> reads = new List<CodeInstruction>();
+            for (int i = floor + 1; floor >= 0 && i < code.Count; i++)
+                if (code[i].opcode == System.Reflection.Emit.OpCodes.Ldfld && code[i].operand as System.Reflection.FieldInfo == distant)
+                    reads.Add(code[i]);
+            if (reads.Count != 1)
+            {
+                FrameBudgetPlugin.Log.LogError("[portal] expected one m_distantTeleport read after the floor search in UpdateTeleport, found " + reads.Count + "; give-up test unchanged");
+                return;
+            }
+            // KeepWaiting takes the player the field was read from, which is already on the stack.
+            reads[0].opcode = System.Reflection.Emit.OpCodes.Call;
+            reads[0].operand = keepWaiting;
+            TeleportGates.AbortGuarded = true;
+        }
+    }
+
     internal static class TeleportGates
     {
-        const float VanillaFloorGate = 2.0f;
-        const float VanillaDistantGate = 8.0f;
+        internal const float VanillaFloorGate = 2.0f;
+        internal const float VanillaDistantGate = 8.0f;
 
         static bool Enabled { get { return FrameBudgetPlugin.Cfg != null && FrameBudgetPlugin.Cfg.Enabled.Value; } }
 

@@ -73,6 +73,6 @@ public class FrameBudgetPlugin : BaseUnityPlugin
 
     void OnDestroy()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
     }
 }
