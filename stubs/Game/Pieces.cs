@@ -41,9 +41,9 @@ public class WearNTear : MonoBehaviour
 
     private void OnDestroy() => s_allInstances.Remove(this);
 
-    // Due on the first pass after it is made, then once a second.
+    // Due on the first pass after it is made, then once a second; the server owns the checks.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ShouldUpdate(float time) => time >= m_nextCheck;
+    public bool ShouldUpdate(float time) => time >= m_nextCheck && ZNet.instance.IsServer();
 
     internal void UpdateSupport(float time)
     {

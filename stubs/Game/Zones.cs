@@ -10,6 +10,7 @@ public class ZoneSystem : MonoBehaviour
     public const float ZoneSize = 64f;
     // Zones around the reference zone that make the active area: 5 by 5.
     private const int ActiveArea = 2;
+    private const float FloorReach = 100f;
     private readonly Dictionary<Vector2s, Heightmap> m_zones = new Dictionary<Vector2s, Heightmap>();
     private readonly Dictionary<Vector2s, Heightmap> m_ghostZones = new Dictionary<Vector2s, Heightmap>();
 
@@ -132,7 +133,8 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    // The highest of the ground and the tops of created pieces under the point.
+    // The highest of the ground and the tops of created pieces under the point, within reach
+    // below it.
     public bool FindFloor(Vector3 p, out float height)
     {
         if (!GetGroundHeight(p, out height))
@@ -140,7 +142,7 @@ public class ZoneSystem : MonoBehaviour
         foreach (Piece piece in Piece.s_allPieces)
             if (piece.Covers(p) && piece.Top <= p.y + 0.5f && piece.Top > height)
                 height = piece.Top;
-        return true;
+        return p.y - height <= FloorReach;
     }
 }
 

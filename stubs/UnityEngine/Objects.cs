@@ -406,8 +406,8 @@ namespace UnityEngine
                 Step();
         }
 
-        // Destroys every live behaviour (OnDestroy runs) and starts the clock again, as a new
-        // start of the game would.
+        // Destroys every live behaviour (OnDestroy runs), as leaving the game does; the clocks
+        // since start go on.
         public static void Reset()
         {
             foreach (Behaviour b in Behaviours.ToArray())
@@ -416,10 +416,6 @@ namespace UnityEngine
             Behaviours.Clear();
             Coroutines.Clear();
             Pending.Clear();
-            Time.frameCount = 0;
-            Time.time = 0f;
-            Time.realtimeSinceStartup = 0f;
-            Time.unscaledTime = 0f;
             Time.timeSinceLevelLoad = 0f;
         }
     }
