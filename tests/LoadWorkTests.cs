@@ -54,25 +54,13 @@ public class LoadWorkTests
         Assert.True(DistantRequests.Count > asked);
     }
 
-    // Home, where every object is known already, is reached from far away.
-    private static List<ZDO> TripHome(Session s)
-    {
-        s.Run("wait 5", "goto 600 -300");
-        Assert.True(Session.Until(() => !P.IsTeleporting()));
-        s.Run("wait 3");
-        List<ZDO> created = s.RecordCreated();
-        s.Run("goto 0 0");
-        Assert.True(Session.Until(() => !P.IsTeleporting()));
-        return created;
-    }
-
     [Fact]
     public void NarrowRangeStreamsTheThreeByThreeUntilArrival()
     {
         using (var s = new Session())
         {
             int narrowed = LoadRange.Narrowed;
-            List<ZDO> created = TripHome(s);
+            List<ZDO> created = Session.TripHome(s);
             Assert.NotEmpty(created);
             Assert.All(created, z => Assert.True(Session.Near3x3(z, Vector3.zero)));
             Assert.True(LoadRange.Narrowed > narrowed);
@@ -85,7 +73,7 @@ public class LoadWorkTests
             Assert.True(LoadRange.Skipped > skipped);
         }
         using (var s = new Session("[2 - Transitions]\nNarrow range while loading = false\n"))
-            Assert.Contains(TripHome(s), z => !Session.Near3x3(z, Vector3.zero));
+            Assert.Contains(Session.TripHome(s), z => !Session.Near3x3(z, Vector3.zero));
     }
 
     private static readonly List<(int, bool)> Limits = new List<(int, bool)>();

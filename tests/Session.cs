@@ -84,6 +84,18 @@ internal sealed class Session : IDisposable
             Created.Add(zdo);
     }
 
+    // Home, where every object is known already, is reached from far away.
+    public static List<ZDO> TripHome(Session s)
+    {
+        s.Run("wait 5", "goto 600 -300");
+        Assert.True(Session.Until(() => !Player.IsTeleporting()));
+        s.Run("wait 3");
+        List<ZDO> created = s.RecordCreated();
+        s.Run("goto 0 0");
+        Assert.True(Session.Until(() => !Player.IsTeleporting()));
+        return created;
+    }
+
     public static bool Near3x3(ZDO zdo, Vector3 target)
     {
         Vector2s a = zdo.GetSector(), b = ZoneSystem.GetZone(target);
@@ -95,6 +107,10 @@ internal sealed class Session : IDisposable
     public void Dispose()
     {
         Harmony.UnpatchAll("tests");
+        // Logging out comes a frame before quitting, as in the game.
+        if (Player != null)
+            UnityEngine.Object.Destroy(Player.gameObject);
+        FrameLoop.Step();
         Game.Quit();
         Console.SetOut(_was);
         Directory.Delete(Folder, true);
