@@ -40,8 +40,7 @@ public class LoadWorkTests
     public void GhostZonesWaitForTheLoadToEnd()
     {
         using var s = new Session();
-        s.Harmony.Patch(AccessTools.Method(typeof(HeightmapBuilder), nameof(HeightmapBuilder.RequestTerrain)),
-            prefix: new HarmonyMethod(typeof(LoadWorkTests), nameof(OnRequest)));
+        s.Hook(typeof(HeightmapBuilder), nameof(HeightmapBuilder.RequestTerrain), typeof(LoadWorkTests), nameof(OnRequest), prefix: true);
         s.Run("wait 2");
         int held = GhostZones.Held;
         DistantRequests.Clear();
@@ -82,8 +81,7 @@ public class LoadWorkTests
     private static List<(int, bool)> LimitsOfATrip(string cfg)
     {
         using var s = new Session(cfg);
-        s.Harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.CreateObjectsSorted)),
-            prefix: new HarmonyMethod(typeof(LoadWorkTests), nameof(OnSorted)));
+        s.Hook(typeof(ZNetScene), nameof(ZNetScene.CreateObjectsSorted), typeof(LoadWorkTests), nameof(OnSorted), prefix: true);
         s.Run("wait 5");
         Limits.Clear();
         s.Run("goto 600 -300");
@@ -110,8 +108,7 @@ public class LoadWorkTests
     public void AreaGateOpensZoneByZoneWhileLoading()
     {
         using var s = new Session();
-        s.Harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.CreateObject)),
-            postfix: new HarmonyMethod(typeof(LoadWorkTests), nameof(OnGate)));
+        s.Hook(typeof(ZNetScene), nameof(ZNetScene.CreateObject), typeof(LoadWorkTests), nameof(OnGate));
         Gates.Clear();
         s.Run("wait 5");
         Assert.All(Gates, g => Assert.True(g.Item2));

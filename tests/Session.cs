@@ -68,12 +68,18 @@ internal sealed class Session : IDisposable
 
     public static ZDO Add(string prefab, float x, float y, float z) => ZDOMan.instance.CreateNewZDO(new Vector3(x, y, z), World.Hash(prefab));
 
+    // Puts a test's own hook (a static method of its class) on a method of the game.
+    public void Hook(Type type, string method, Type owner, string hook, bool prefix = false)
+    {
+        var patch = new HarmonyMethod(owner, hook);
+        Harmony.Patch(AccessTools.Method(type, method), prefix ? patch : null, prefix ? null : patch);
+    }
+
     // Records each object the scene creates, in order.
     public List<ZDO> RecordCreated()
     {
         Created.Clear();
-        Harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.CreateObject)),
-            postfix: new HarmonyMethod(typeof(Session), nameof(OnCreated)));
+        Hook(typeof(ZNetScene), nameof(ZNetScene.CreateObject), typeof(Session), nameof(OnCreated));
         return Created;
     }
 

@@ -42,7 +42,7 @@ public class TerrainTests
     private static void RecordBuilds(Session s)
     {
         Builds.Clear();
-        s.Harmony.Patch(AccessTools.Method(typeof(HeightmapBuilder), "Build"), postfix: new HarmonyMethod(typeof(TerrainTests), nameof(OnBuild)));
+        s.Hook(typeof(HeightmapBuilder), "Build", typeof(TerrainTests), nameof(OnBuild));
     }
 
     [Fact]
@@ -90,7 +90,7 @@ public class TerrainTests
         Assert.True(Session.Until(() => ZoneSystem.instance.IsZoneLoaded(World.OnGround(600f, -300f))));
         Assert.True(TerrainPriority.Promoted > promoted);
         // Home's zones, queued first, are still waiting.
-        Assert.True(Builds.Count(b => !b.Item2 && Mathf.Abs(b.Item1.x) < 200f) < 25);
+        Assert.True(Builds.Count(b => !b.Item2 && System.Math.Abs(b.Item1.x) < 200f) < 25);
     }
 
     private static List<(Vector3, bool, bool)> ThirdArrival(Session s)
@@ -137,8 +137,7 @@ public class TerrainTests
     public void CatchUpHoldsPassesForItsSecondsAfterALoad()
     {
         using var s = new Session();
-        s.Harmony.Patch(AccessTools.Method(typeof(SpawnRush), nameof(SpawnRush.PassLimit)),
-            postfix: new HarmonyMethod(typeof(TerrainTests), nameof(OnPassLimit)));
+        s.Hook(typeof(SpawnRush), nameof(SpawnRush.PassLimit), typeof(TerrainTests), nameof(OnPassLimit));
         s.Run("wait 5");
         Passes.Clear();
         s.Run("goto 600 -300");
@@ -155,29 +154,22 @@ public class TerrainTests
         Assert.All(Passes, p => Assert.True(p.Item3 == p.Item2 || p.Item3 <= budget + 1 || p.Item3 == Mathf.Max(p.Item1, p.Item2)));
     }
 
-    private static int Regenerated;
+    private static int Regenerated, Rebuilt;
     private static void OnRegenerate() => Regenerated++;
+    private static void OnRebuilt() => Rebuilt++;
 
     [Fact]
     public void WithoutDeferralEveryRebuildRuns()
     {
         using var s = new Session();
-        s.Harmony.Patch(AccessTools.Method(typeof(Heightmap), nameof(Heightmap.RebuildCollisionMesh)),
-            postfix: new HarmonyMethod(typeof(TerrainTests), nameof(OnRegenerate)));
-        Regenerated = 0;
-        int zones = 0;
-        s.Harmony.Patch(AccessTools.Method(typeof(Heightmap), nameof(Heightmap.Regenerate)),
-            prefix: new HarmonyMethod(typeof(TerrainTests), nameof(CountCall)));
-        Calls = 0;
+        s.Hook(typeof(Heightmap), nameof(Heightmap.Regenerate), typeof(TerrainTests), nameof(OnRegenerate), prefix: true);
+        s.Hook(typeof(Heightmap), nameof(Heightmap.RebuildCollisionMesh), typeof(TerrainTests), nameof(OnRebuilt));
+        Regenerated = Rebuilt = 0;
         s.Run("wait 3", "goto 600 -300");
         Assert.True(Session.Until(() => !P.IsTeleporting()));
         s.Run("wait 7");
-        zones = Calls;
-        Assert.True(zones > 0);
-        Assert.Equal(zones, Regenerated);
+        Assert.True(Regenerated > 0);
+        Assert.Equal(Regenerated, Rebuilt);
         Assert.Equal(0, TerrainRebuild.Deferred + TerrainRebuild.Flushed + TerrainRebuild.DeferredNow);
     }
-
-    private static int Calls;
-    private static void CountCall() => Calls++;
 }

@@ -40,16 +40,9 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string GameRootPath { get; private set; }
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
 
-        public static void SetGameFolder(string gameRoot)
-        {
-            GameRootPath = gameRoot;
-            BepInExRootPath = Path.Combine(gameRoot, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-        }
+        public static void SetGameFolder(string gameRoot) => ConfigPath = Path.Combine(gameRoot, "BepInEx", "config");
     }
 
     // Host part: finds each plug-in class of an assembly and puts it on a game object of its

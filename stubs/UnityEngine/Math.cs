@@ -17,7 +17,6 @@ namespace UnityEngine
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 
@@ -62,13 +61,9 @@ namespace UnityEngine
         // A real method: the pass-limit transpiler looks it up by its signature.
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Abs(float f) => Math.Abs(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float MoveTowards(float current, float target, float maxDelta) =>
@@ -77,17 +72,16 @@ namespace UnityEngine
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
     }
 
+    // src/ names it; nothing of it is called.
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    // The one scene the stand-in game runs in.
+    // src/ names the namespace; nothing of it is called.
     public static class SceneManager
     {
-        public static string ActiveSceneName => "main";
     }
 }

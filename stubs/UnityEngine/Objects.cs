@@ -81,7 +81,6 @@ namespace UnityEngine
         }
 
         public bool isDone => _made.Count >= _count;
-        public T[] Result => _made.ToArray();
 
         public void WaitForCompletion() => Step(_count);
 
@@ -242,7 +241,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -384,7 +382,7 @@ namespace UnityEngine
         {
             Behaviours.RemoveAll(b => b.destroyed);
             foreach (Behaviour b in Behaviours.ToArray())
-                if (!b.destroyed && b.awake && b.enabled && b.gameObject.activeInHierarchy)
+                if (!b.destroyed && b.awake && b.gameObject.activeInHierarchy)
                     Call(b, "Update");
             foreach (Coroutine co in Coroutines.ToArray())
                 if (!co.Step())
