@@ -713,8 +713,8 @@ namespace ValheimFrameBudget
         }
     }
 
-    // UpdateTeleport waits a flat 2 s before moving the player and 8 s more on a distant
-    // teleport, and gives up on a missing floor at once unless the teleport is distant. The
+    // UpdateTeleport waits a flat 2 s before moving the player, and a distant teleport until
+    // 8 s, and gives up on a missing floor at once unless the teleport is distant. The
     // two waits become TeleportGates.FloorGrace and DistantGate, and the read of
     // m_distantTeleport in the give-up test after the floor search becomes KeepWaiting.
     [HarmonyPatch(typeof(Player), "UpdateTeleport")]
