@@ -10,6 +10,7 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake() => m_body = gameObject.AddComponent<Rigidbody>();
 
+    // The stand-in's player neither dies nor sleeps.
     public bool IsDead() => false;
 
     // The body comes to rest where it is put.
@@ -28,6 +29,7 @@ public class Player : Character
     private bool m_teleporting;
     private bool m_distantTeleport;
     private float m_teleportTimer;
+    // A new player may teleport at once.
     private float m_teleportCooldown = 2f;
     private Vector3 m_teleportFromPos;
     private Vector3 m_teleportTargetPos;
