@@ -31,12 +31,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase

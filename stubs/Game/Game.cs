@@ -88,7 +88,6 @@ public static class Game
                 break;
             case "peer" when w.Length == 4 && ZNet.instance.IsServer():
                 var peer = new ZNetPeer { m_uid = long.Parse(w[1]), m_refPos = World.OnGround(F(w[2]), F(w[3])) };
-                ZNet.instance.m_peers.Add(peer);
                 ZDOMan.instance.AddPeer(peer);
                 Console.Out.WriteLine($"[game] peer {peer.m_uid} joined at {peer.m_refPos}");
                 break;

@@ -139,6 +139,8 @@ public class ZDOMan
     private uint m_nextUid = 1;
     private float m_nextRound;
     internal RemoteServer m_server;
+    // Zones whose nature has been made.
+    internal readonly HashSet<Vector2s> m_generated = new HashSet<Vector2s>();
 
     public class ZDOPeer
     {
@@ -363,7 +365,6 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     internal bool m_isServer = true;
     internal long m_uid = 1;
-    internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     private void Awake() => instance = this;
 

@@ -2,7 +2,6 @@
 // with a portal, a far base whose portal stands on a raised platform, a dungeon whose interior
 // lies high above its entrance, and nature generated per zone from its coordinates.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public static class World
@@ -109,13 +108,9 @@ public static class World
     }
 
     // Trees, rocks and bushes of a zone, made the first time it is asked for.
-    private static readonly Dictionary<ZDOMan, HashSet<Vector2s>> Generated = new Dictionary<ZDOMan, HashSet<Vector2s>>();
-
     internal static void Generate(ZDOMan man, Vector2s zone)
     {
-        if (!Generated.TryGetValue(man, out HashSet<Vector2s> done))
-            Generated[man] = done = new HashSet<Vector2s>();
-        if (!done.Add(zone))
+        if (!man.m_generated.Add(zone))
             return;
         var random = new System.Random(zone.x * 7919 + zone.y * 104729);
         Vector3 center = ZoneSystem.GetZonePos(zone);

@@ -27,15 +27,11 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => _name;
 
+        // Game objects only: that is all the plug-in and the game copy.
         public static T Instantiate<T>(T original, Transform parent = null) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-                throw new ArgumentException("Instantiate takes a game object or a component");
-            GameObject copy = source.Clone(parent, source.name + "(Clone)");
-            if (original is GameObject)
-                return copy as T;
-            return copy.GetComponent(original.GetType()) as T;
+            var source = (GameObject)(Object)original;
+            return source.Clone(parent, source.name + "(Clone)") as T;
         }
 
         public static AsyncInstantiateOperation<T> InstantiateAsync<T>(T original, int count, Transform parent) where T : Object
