@@ -12,7 +12,8 @@ public class LoadTests
         string cfg;
         using (var s = new Session())
         {
-            Assert.Contains("[Warning:FastLoading] FastLoading is now part of SteadyFrame", s.Log);
+            // The moved notice, once, as a warning.
+            Assert.Single(s.Log.Split('\n'), l => l.StartsWith($"[Warning:{FrameBudgetPlugin.Name}] {FrameBudgetPlugin.Name} is now part of "));
             Assert.DoesNotContain("could not be applied", s.Log);
             Assert.DoesNotContain("unavailable", s.Log);
             Assert.DoesNotContain("expected one", s.Log);

@@ -67,9 +67,21 @@ public class MultiplayerTests
         Assert.InRange(boosted, 4 * 10240, 4 * 10240 + 300);
         (boosted, plain) = FirstRound("[3 - Multiplayer]\nSend boost = false\n");
         Assert.Equal(plain, boosted);
+        // Late in its window the boost still holds; after 8 s the game's budget is back.
         using var s = new Session();
-        s.Run("wait 5", "rpc 9 VFB_PortalInterest 600 30 -300", "wait 8.5", "peer 9 0 0");
-        Assert.True(Session.Until(() => Peer(9).m_peer.m_sentBytes > 0, 1f));
-        Assert.InRange(Peer(9).m_peer.m_sentBytes, 10240, 10240 + 300);
+        s.Run("wait 5", "peer 9 0 0", "rpc 9 VFB_PortalInterest 600 30 -300", "wait 7.5");
+        Assert.InRange(NextRound(9), 4 * 10240, 4 * 10240 + 300);
+        s.Run("wait 1");
+        Assert.InRange(NextRound(9), 10240, 10240 + 300);
+    }
+
+    // Bytes of the next send round to a peer at 0 0, once 400 new rocks stand beside it.
+    private static long NextRound(long uid)
+    {
+        for (int i = 0; i < 400; i++)
+            Session.Add("rock", i % 20, 34, i / 20);
+        long before = Peer(uid).m_peer.m_sentBytes;
+        Assert.True(Session.Until(() => Peer(uid).m_peer.m_sentBytes > before, 1f));
+        return Peer(uid).m_peer.m_sentBytes - before;
     }
 }

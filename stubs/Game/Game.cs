@@ -46,8 +46,18 @@ public static class Game
     {
         string line;
         while ((line = input.ReadLine()) != null)
-            if (!Execute(line))
-                break;
+        {
+            try
+            {
+                if (!Execute(line))
+                    break;
+            }
+            // A number the console can't read is answered as an unknown command.
+            catch (Exception e) when (e is FormatException || e is OverflowException)
+            {
+                Console.Out.WriteLine($"[game] unknown command: {line}");
+            }
+        }
         Quit();
     }
 
