@@ -6,7 +6,7 @@ namespace ValheimFrameBudget
 {
     /// <summary>
     /// Keeps the finished height data of every zone the game's builder has
-    /// built, by its centre and LOD flag. The builder itself keeps only its
+    /// built in this world, by its centre and LOD flag. The builder itself keeps only its
     /// last few results, so a zone visited again would be built again; a
     /// request for a zone held here is answered from it instead. Works only
     /// while "Enabled" is on.
@@ -18,6 +18,8 @@ namespace ValheimFrameBudget
         private static readonly Dictionary<(Vector3, bool), HeightmapBuilder.HMBuildData> _held =
             new Dictionary<(Vector3, bool), HeightmapBuilder.HMBuildData>();
         private static readonly object _lock = new object();
+        // The world the held data was built for.
+        private static ZoneSystem _world;
 
         /// <summary>Requests answered from the cache since launch.</summary>
         public static int Hits { get; private set; }
@@ -44,6 +46,13 @@ namespace ValheimFrameBudget
                 return null;
             lock (_lock)
             {
+                // Another world has other ground at the same centres, so a new world's zone
+                // system starts the table afresh.
+                if (!ReferenceEquals(_world, ZoneSystem.instance))
+                {
+                    _held.Clear();
+                    _world = ZoneSystem.instance;
+                }
                 if (!_held.TryGetValue((center, distantLod), out HeightmapBuilder.HMBuildData data))
                     return null;
                 Hits++;

@@ -45,7 +45,8 @@ static class LoadRange
 
         if (AlreadyLoaded(synced))
         {
-            Skipped++;
+            // Counted once a jump: this runs every frame of the load.
+            if (LoadMode.JustStarted) Skipped++;
             return synced;
         }
 

@@ -56,7 +56,7 @@ public class LoadWorkTests
     [Fact]
     public void NarrowRangeStreamsTheThreeByThreeUntilArrival()
     {
-        using (var s = new Session())
+        using (var s = new Session("[2 - Transitions]\nDungeon fade = 1\n"))
         {
             int narrowed = LoadRange.Narrowed;
             List<ZDO> created = Session.TripHome(s);
@@ -66,10 +66,11 @@ public class LoadWorkTests
             s.Run("wait 10");
             Assert.Contains(created, z => !Session.Near3x3(z, Vector3.zero));
 
-            // A jump inside the loaded area keeps the synced range.
+            // A jump inside the loaded area keeps the synced range, counted once however long it
+            // loads.
             int skipped = LoadRange.Skipped;
-            s.Run("goto 40 0", "wait 0.1");
-            Assert.True(LoadRange.Skipped > skipped);
+            s.Run("dungeon", "wait 2");
+            Assert.Equal(skipped + 1, LoadRange.Skipped);
         }
         using (var s = new Session("[2 - Transitions]\nNarrow range while loading = false\n"))
             Assert.Contains(Session.TripHome(s), z => !Session.Near3x3(z, Vector3.zero));

@@ -27,8 +27,6 @@ internal sealed class Session : IDisposable
         if (oldBuild)
             File.WriteAllText(Path.Combine(ConfigPath, "ru.renvitia.portalpreview.cfg"), "");
         Console.SetOut(_out);
-        // A new process starts with an empty cache.
-        ((System.Collections.IDictionary)AccessTools.Field(typeof(TerrainCache), "_held").GetValue(null)).Clear();
         Chainloader.Load(typeof(FrameBudgetPlugin).Assembly, Folder);
         Game.Start(client);
     }

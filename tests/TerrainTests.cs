@@ -121,8 +121,16 @@ public class TerrainTests
         }
         using (var s = new Session("[1 - General]\nEnabled = false\n"))
         {
+            int held = TerrainCache.Count;
             Assert.Contains((Center(World.FarBase), false), ThirdArrival(s).Select(b => (b.Item1, b.Item2)));
-            Assert.Equal(0, TerrainCache.Count);
+            Assert.Equal(held, TerrainCache.Count);
+        }
+        // The next world in the same game builds its own ground.
+        using (var s = new Session())
+        {
+            RecordBuilds(s);
+            s.Run("wait 1");
+            Assert.Contains((Vector3.zero, false), Builds.Select(b => (b.Item1, b.Item2)));
         }
     }
 
