@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 
 namespace ValheimFrameBudget
@@ -10,10 +12,10 @@ namespace ValheimFrameBudget
         // The send window (10,240 in vanilla) is used twice in SendZDOs: as the value the
         // send queue size is subtracted from, and as the threshold the queue is compared
         // against. Both are passed through SendBoost.Budget together with the peer.
-        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase original)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            System.Reflection.MethodInfo budget = AccessTools.Method(typeof(SendBoost), "Budget");
+            MethodInfo budget = AccessTools.Method(typeof(SendBoost), "Budget");
             int peerIndex = PeerArgument(original);
             // Without the Budget method, the PeerOf hook or a ZDOPeer parameter, the method is
             // returned untouched and Applied stays false.
@@ -50,7 +52,7 @@ namespace ValheimFrameBudget
                 code.InsertRange(after, new CodeInstruction[]
                 {
                     LoadArgument(peerIndex),
-                    new CodeInstruction(System.Reflection.Emit.OpCodes.Call, budget),
+                    new CodeInstruction(OpCodes.Call, budget),
                 });
             }
 
@@ -70,9 +72,9 @@ namespace ValheimFrameBudget
         {
             for (int i = 0; i + 1 < code.Count; i++)
             {
-                if (code[i].opcode != System.Reflection.Emit.OpCodes.Callvirt && code[i].opcode != System.Reflection.Emit.OpCodes.Call)
+                if (code[i].opcode != OpCodes.Callvirt && code[i].opcode != OpCodes.Call)
                     continue;
-                System.Reflection.MethodInfo m = code[i].operand as System.Reflection.MethodInfo;
+                MethodInfo m = code[i].operand as MethodInfo;
                 if (m == null || m.Name != "GetSendQueueSize")
                     continue;
                 // Only a store immediately after the call is taken; a call whose result is used
@@ -96,7 +98,7 @@ namespace ValheimFrameBudget
                 // With a known queue local, subtractions of other locals are ignored.
                 if (queue >= 0 && local != queue)
                     continue;
-                if (code[i + 2].opcode != System.Reflection.Emit.OpCodes.Sub && code[i + 2].opcode != System.Reflection.Emit.OpCodes.Sub_Ovf)
+                if (code[i + 2].opcode != OpCodes.Sub && code[i + 2].opcode != OpCodes.Sub_Ovf)
                     continue;
                 spends++;
                 if (first < 0) first = i;
@@ -122,23 +124,23 @@ namespace ValheimFrameBudget
                     continue;
                 // Either operand order or branch direction is accepted, since only the opcode
                 // after the window value is checked.
-                foreach (System.Reflection.Emit.OpCode cmp in Compares)
+                foreach (OpCode cmp in Compares)
                     if (code[i + 2].opcode == cmp)
                         return i + 1;
             }
             return -1;
         }
 
-        static readonly System.Reflection.Emit.OpCode[] Compares = { System.Reflection.Emit.OpCodes.Ble, System.Reflection.Emit.OpCodes.Ble_S, System.Reflection.Emit.OpCodes.Ble_Un, System.Reflection.Emit.OpCodes.Ble_Un_S, System.Reflection.Emit.OpCodes.Bgt, System.Reflection.Emit.OpCodes.Bgt_S, System.Reflection.Emit.OpCodes.Bgt_Un, System.Reflection.Emit.OpCodes.Bgt_Un_S, System.Reflection.Emit.OpCodes.Bge, System.Reflection.Emit.OpCodes.Bge_S, System.Reflection.Emit.OpCodes.Bge_Un, System.Reflection.Emit.OpCodes.Bge_Un_S, System.Reflection.Emit.OpCodes.Blt, System.Reflection.Emit.OpCodes.Blt_S, System.Reflection.Emit.OpCodes.Blt_Un, System.Reflection.Emit.OpCodes.Blt_Un_S, System.Reflection.Emit.OpCodes.Cgt, System.Reflection.Emit.OpCodes.Cgt_Un, System.Reflection.Emit.OpCodes.Clt, System.Reflection.Emit.OpCodes.Clt_Un };
+        static readonly OpCode[] Compares = { OpCodes.Ble, OpCodes.Ble_S, OpCodes.Ble_Un, OpCodes.Ble_Un_S, OpCodes.Bgt, OpCodes.Bgt_S, OpCodes.Bgt_Un, OpCodes.Bgt_Un_S, OpCodes.Bge, OpCodes.Bge_S, OpCodes.Bge_Un, OpCodes.Bge_Un_S, OpCodes.Blt, OpCodes.Blt_S, OpCodes.Blt_Un, OpCodes.Blt_Un_S, OpCodes.Cgt, OpCodes.Cgt_Un, OpCodes.Clt, OpCodes.Clt_Un };
 
         // IL argument index of the ZDOPeer parameter, counting the instance for instance
         // methods; -1 when there is none.
-        static int PeerArgument(System.Reflection.MethodBase method)
+        static int PeerArgument(MethodBase method)
         {
             Type peer = AccessTools.Inner(typeof(ZDOMan), "ZDOPeer");
             if (method == null || peer == null)
                 return -1;
-            foreach (System.Reflection.ParameterInfo p in method.GetParameters())
+            foreach (ParameterInfo p in method.GetParameters())
                 if (p.ParameterType == peer)
                     return p.Position + (method.IsStatic ? 0 : 1);
             return -1;
@@ -148,12 +150,12 @@ namespace ValheimFrameBudget
         {
             switch (index)
             {
-                case 0: return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
-                case 1: return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1);
-                case 2: return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_2);
-                case 3: return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_3);
+                case 0: return new CodeInstruction(OpCodes.Ldarg_0);
+                case 1: return new CodeInstruction(OpCodes.Ldarg_1);
+                case 2: return new CodeInstruction(OpCodes.Ldarg_2);
+                case 3: return new CodeInstruction(OpCodes.Ldarg_3);
                 // Ldarg_S takes a byte, so this only covers indices up to 255.
-                default: return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_S, (byte)index);
+                default: return new CodeInstruction(OpCodes.Ldarg_S, (byte)index);
             }
         }
 
@@ -162,10 +164,10 @@ namespace ValheimFrameBudget
         static bool IsWindow(CodeInstruction ins)
         {
             if (TryConst(ins, out int value)) return true;
-            if (ins.opcode == System.Reflection.Emit.OpCodes.Ldsfld)
-                return (ins.operand as System.Reflection.FieldInfo)?.FieldType == typeof(int);
-            if (ins.opcode == System.Reflection.Emit.OpCodes.Call
-                && ins.operand is System.Reflection.MethodInfo m)
+            if (ins.opcode == OpCodes.Ldsfld)
+                return (ins.operand as FieldInfo)?.FieldType == typeof(int);
+            if (ins.opcode == OpCodes.Call
+                && ins.operand is MethodInfo m)
                 return m.IsStatic && m.ReturnType == typeof(int) && m.GetParameters().Length == 0;
             return false;
         }
@@ -173,7 +175,7 @@ namespace ValheimFrameBudget
         static string Describe(CodeInstruction ins)
         {
             if (TryConst(ins, out int value)) return value.ToString();
-            if (ins.operand is System.Reflection.MemberInfo m)
+            if (ins.operand is MemberInfo m)
                 return m.DeclaringType?.Name + "." + m.Name;
             return ins.opcode.Name;
         }
@@ -181,7 +183,7 @@ namespace ValheimFrameBudget
         static bool TryConst(CodeInstruction ins, out int value)
         {
             value = 0;
-            if (ins.opcode == System.Reflection.Emit.OpCodes.Ldc_I4 || ins.opcode == System.Reflection.Emit.OpCodes.Ldc_I4_S)
+            if (ins.opcode == OpCodes.Ldc_I4 || ins.opcode == OpCodes.Ldc_I4_S)
             {
                 // A null operand is not counted as a constant, so such an instruction is never
                 // taken as the window.
@@ -192,39 +194,39 @@ namespace ValheimFrameBudget
             // Ldc_I4_0 to Ldc_I4_8 sit in order, so the array index is the constant they load.
             for (int i = 0; i < Small.Length; i++)
                 if (ins.opcode == Small[i]) { value = i; return true; }
-            if (ins.opcode == System.Reflection.Emit.OpCodes.Ldc_I4_M1) { value = -1; return true; }
+            if (ins.opcode == OpCodes.Ldc_I4_M1) { value = -1; return true; }
             return false;
         }
 
-        static readonly System.Reflection.Emit.OpCode[] Small =
+        static readonly OpCode[] Small =
         {
-            System.Reflection.Emit.OpCodes.Ldc_I4_0, System.Reflection.Emit.OpCodes.Ldc_I4_1,
-            System.Reflection.Emit.OpCodes.Ldc_I4_2, System.Reflection.Emit.OpCodes.Ldc_I4_3,
-            System.Reflection.Emit.OpCodes.Ldc_I4_4, System.Reflection.Emit.OpCodes.Ldc_I4_5,
-            System.Reflection.Emit.OpCodes.Ldc_I4_6, System.Reflection.Emit.OpCodes.Ldc_I4_7,
-            System.Reflection.Emit.OpCodes.Ldc_I4_8,
+            OpCodes.Ldc_I4_0, OpCodes.Ldc_I4_1,
+            OpCodes.Ldc_I4_2, OpCodes.Ldc_I4_3,
+            OpCodes.Ldc_I4_4, OpCodes.Ldc_I4_5,
+            OpCodes.Ldc_I4_6, OpCodes.Ldc_I4_7,
+            OpCodes.Ldc_I4_8,
         };
 
         static bool TryLoad(CodeInstruction ins, out int local)
         {
             return Local(ins, out local,
-                System.Reflection.Emit.OpCodes.Ldloc, System.Reflection.Emit.OpCodes.Ldloc_S,
-                System.Reflection.Emit.OpCodes.Ldloc_0, System.Reflection.Emit.OpCodes.Ldloc_1,
-                System.Reflection.Emit.OpCodes.Ldloc_2, System.Reflection.Emit.OpCodes.Ldloc_3);
+                OpCodes.Ldloc, OpCodes.Ldloc_S,
+                OpCodes.Ldloc_0, OpCodes.Ldloc_1,
+                OpCodes.Ldloc_2, OpCodes.Ldloc_3);
         }
 
         static bool TryStore(CodeInstruction ins, out int local)
         {
             return Local(ins, out local,
-                System.Reflection.Emit.OpCodes.Stloc, System.Reflection.Emit.OpCodes.Stloc_S,
-                System.Reflection.Emit.OpCodes.Stloc_0, System.Reflection.Emit.OpCodes.Stloc_1,
-                System.Reflection.Emit.OpCodes.Stloc_2, System.Reflection.Emit.OpCodes.Stloc_3);
+                OpCodes.Stloc, OpCodes.Stloc_S,
+                OpCodes.Stloc_0, OpCodes.Stloc_1,
+                OpCodes.Stloc_2, OpCodes.Stloc_3);
         }
 
         static bool Local(CodeInstruction ins, out int local,
-            System.Reflection.Emit.OpCode full, System.Reflection.Emit.OpCode compact,
-            System.Reflection.Emit.OpCode zero, System.Reflection.Emit.OpCode one,
-            System.Reflection.Emit.OpCode two, System.Reflection.Emit.OpCode three)
+            OpCode full, OpCode compact,
+            OpCode zero, OpCode one,
+            OpCode two, OpCode three)
         {
             local = -1;
             // The short forms carry no operand; the local number is in the opcode itself.
@@ -240,7 +242,7 @@ namespace ValheimFrameBudget
         {
             // Harmony may hold a local as LocalVariableInfo or as a plain number, depending on how
             // it was produced.
-            if (operand is System.Reflection.LocalVariableInfo local) return local.LocalIndex;
+            if (operand is LocalVariableInfo local) return local.LocalIndex;
             if (operand is int i) return i;
             if (operand is short s) return s;
             if (operand is byte b) return b;

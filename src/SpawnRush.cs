@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
@@ -9,7 +11,7 @@ namespace ValheimFrameBudget
     {
         // Exponential moving average, milliseconds per created object; 0.2 is the
         // starting estimate until objects have been measured.
-        static readonly System.Reflection.FieldInfo Instances = AccessTools.Field(typeof(ZNetScene), "m_instances");
+        static readonly FieldInfo Instances = AccessTools.Field(typeof(ZNetScene), "m_instances");
         static double _msPerObject = 0.2;
         static long _startedAt;
         static int _countBefore;
@@ -143,8 +145,8 @@ namespace ValheimFrameBudget
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            System.Reflection.MethodInfo max = AccessTools.Method(typeof(Mathf), "Max", new Type[] { typeof(int), typeof(int) });
-            System.Reflection.MethodInfo limit = AccessTools.Method(typeof(SpawnRush), "PassLimit");
+            MethodInfo max = AccessTools.Method(typeof(Mathf), "Max", new Type[] { typeof(int), typeof(int) });
+            MethodInfo limit = AccessTools.Method(typeof(SpawnRush), "PassLimit");
             if (max == null || limit == null)
             {
                 FrameBudgetPlugin.Log.LogError("[portal] Mathf.Max(int,int) unavailable; catch-up limit disabled");
@@ -152,8 +154,8 @@ namespace ValheimFrameBudget
             }
             int calls = 0;
             foreach (CodeInstruction ins in code)
-                if ((ins.opcode == System.Reflection.Emit.OpCodes.Call || ins.opcode == System.Reflection.Emit.OpCodes.Callvirt)
-                    && ins.operand as System.Reflection.MethodInfo == max)
+                if ((ins.opcode == OpCodes.Call || ins.opcode == OpCodes.Callvirt)
+                    && ins.operand as MethodInfo == max)
                     calls++;
             // Exactly one call is required; with none or several, the method is left as it is
             // rather than guessing which one sets the limit.
@@ -164,13 +166,13 @@ namespace ValheimFrameBudget
             }
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Call && ins.opcode != System.Reflection.Emit.OpCodes.Callvirt)
+                if (ins.opcode != OpCodes.Call && ins.opcode != OpCodes.Callvirt)
                     continue;
-                if (ins.operand as System.Reflection.MethodInfo != max)
+                if (ins.operand as MethodInfo != max)
                     continue;
                 // The replacement is static, so a callvirt is turned into a call; PassLimit takes
                 // the same two ints and returns an int, so the stack stays balanced.
-                ins.opcode = System.Reflection.Emit.OpCodes.Call;
+                ins.opcode = OpCodes.Call;
                 ins.operand = limit;
                 break;
             }
@@ -187,8 +189,8 @@ namespace ValheimFrameBudget
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            System.Reflection.MethodInfo original = AccessTools.Method(typeof(ZoneSystem), "IsActiveAreaLoaded");
-            System.Reflection.MethodInfo replacement = AccessTools.Method(typeof(SpawnRush), "AreaGate");
+            MethodInfo original = AccessTools.Method(typeof(ZoneSystem), "IsActiveAreaLoaded");
+            MethodInfo replacement = AccessTools.Method(typeof(SpawnRush), "AreaGate");
             if (original == null || replacement == null)
             {
                 FrameBudgetPlugin.Log.LogError("[portal] IsActiveAreaLoaded unavailable; active-area gate unchanged");
@@ -196,8 +198,8 @@ namespace ValheimFrameBudget
             }
             int calls = 0;
             foreach (CodeInstruction ins in code)
-                if ((ins.opcode == System.Reflection.Emit.OpCodes.Callvirt || ins.opcode == System.Reflection.Emit.OpCodes.Call)
-                    && ins.operand as System.Reflection.MethodInfo == original)
+                if ((ins.opcode == OpCodes.Callvirt || ins.opcode == OpCodes.Call)
+                    && ins.operand as MethodInfo == original)
                     calls++;
             if (calls != 1)
             {
@@ -206,13 +208,13 @@ namespace ValheimFrameBudget
             }
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Callvirt && ins.opcode != System.Reflection.Emit.OpCodes.Call)
+                if (ins.opcode != OpCodes.Callvirt && ins.opcode != OpCodes.Call)
                     continue;
-                if (ins.operand as System.Reflection.MethodInfo != original)
+                if (ins.operand as MethodInfo != original)
                     continue;
                 // AreaGate is static and takes the ZoneSystem instance as its first argument,
                 // which is what was on the stack for the instance call.
-                ins.opcode = System.Reflection.Emit.OpCodes.Call;
+                ins.opcode = OpCodes.Call;
                 ins.operand = replacement;
                 break;
             }
@@ -230,14 +232,14 @@ namespace ValheimFrameBudget
 
         static bool GuardZoneCheck(List<CodeInstruction> code)
         {
-            System.Reflection.MethodInfo original = AccessTools.Method(typeof(ZoneSystem), "IsZoneReadyForType");
-            System.Reflection.MethodInfo replacement = AccessTools.Method(typeof(SpawnRush), "ZoneGate");
+            MethodInfo original = AccessTools.Method(typeof(ZoneSystem), "IsZoneReadyForType");
+            MethodInfo replacement = AccessTools.Method(typeof(SpawnRush), "ZoneGate");
             if (original == null || replacement == null)
                 return false;
             int calls = 0;
             foreach (CodeInstruction ins in code)
-                if ((ins.opcode == System.Reflection.Emit.OpCodes.Callvirt || ins.opcode == System.Reflection.Emit.OpCodes.Call)
-                    && ins.operand as System.Reflection.MethodInfo == original)
+                if ((ins.opcode == OpCodes.Callvirt || ins.opcode == OpCodes.Call)
+                    && ins.operand as MethodInfo == original)
                     calls++;
             if (calls != 1)
             {
@@ -246,13 +248,13 @@ namespace ValheimFrameBudget
             }
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Callvirt && ins.opcode != System.Reflection.Emit.OpCodes.Call)
+                if (ins.opcode != OpCodes.Callvirt && ins.opcode != OpCodes.Call)
                     continue;
-                if (ins.operand as System.Reflection.MethodInfo != original)
+                if (ins.operand as MethodInfo != original)
                     continue;
                 // ZoneGate takes the instance followed by the same two arguments as
                 // IsZoneReadyForType.
-                ins.opcode = System.Reflection.Emit.OpCodes.Call;
+                ins.opcode = OpCodes.Call;
                 ins.operand = replacement;
                 return true;
             }
@@ -266,12 +268,12 @@ namespace ValheimFrameBudget
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            System.Reflection.MethodInfo provider = AccessTools.Method(typeof(SpawnRush), "LoadingScreenLimit");
+            MethodInfo provider = AccessTools.Method(typeof(SpawnRush), "LoadingScreenLimit");
 
             // The loading limit is expected to be the only literal 100 in CreateObjects.
             int found = 0;
             foreach (CodeInstruction ins in code)
-                if ((ins.opcode == System.Reflection.Emit.OpCodes.Ldc_I4 || ins.opcode == System.Reflection.Emit.OpCodes.Ldc_I4_S)
+                if ((ins.opcode == OpCodes.Ldc_I4 || ins.opcode == OpCodes.Ldc_I4_S)
                     && ins.operand != null
                     && Convert.ToInt32(ins.operand) == 100)
                     found++;
@@ -285,12 +287,12 @@ namespace ValheimFrameBudget
 
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Ldc_I4 && ins.opcode != System.Reflection.Emit.OpCodes.Ldc_I4_S)
+                if (ins.opcode != OpCodes.Ldc_I4 && ins.opcode != OpCodes.Ldc_I4_S)
                     continue;
                 if (ins.operand == null || Convert.ToInt32(ins.operand) != 100)
                     continue;
                 // The static call with no arguments pushes an int just as the literal did.
-                ins.opcode = System.Reflection.Emit.OpCodes.Call;
+                ins.opcode = OpCodes.Call;
                 ins.operand = provider;
                 break;
             }

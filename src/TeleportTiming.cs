@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
@@ -14,8 +16,8 @@ namespace ValheimFrameBudget
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            System.Reflection.FieldInfo field = AccessTools.Field(typeof(Player), "m_teleportCooldown");
-            System.Reflection.MethodInfo seconds = AccessTools.Method(typeof(TeleportCooldown), "Seconds");
+            FieldInfo field = AccessTools.Field(typeof(Player), "m_teleportCooldown");
+            MethodInfo seconds = AccessTools.Method(typeof(TeleportCooldown), "Seconds");
             if (field == null || seconds == null)
             {
                 FrameBudgetPlugin.Log.LogError("[portal] Player.m_teleportCooldown unavailable; cooldown unchanged");
@@ -24,17 +26,17 @@ namespace ValheimFrameBudget
             int found = 0;
             for (int i = 0; i < code.Count - 1; i++)
             {
-                if (code[i].opcode != System.Reflection.Emit.OpCodes.Ldfld) continue;
-                if (code[i].operand as System.Reflection.FieldInfo != field) continue;
+                if (code[i].opcode != OpCodes.Ldfld) continue;
+                if (code[i].operand as FieldInfo != field) continue;
                 CodeInstruction limit = code[i + 1];
                 // The 2 s constant must follow the field load directly, which is the shape of a
                 // comparison against the cooldown.
-                if (limit.opcode != System.Reflection.Emit.OpCodes.Ldc_R4) continue;
+                if (limit.opcode != OpCodes.Ldc_R4) continue;
                 if (!(limit.operand is float)) continue;
                 float value = (float)limit.operand;
                 // Approximately accepts a float that is close to but not exactly 2.
                 if (!Mathf.Approximately(value, 2f)) continue;
-                limit.opcode = System.Reflection.Emit.OpCodes.Call;
+                limit.opcode = OpCodes.Call;
                 limit.operand = seconds;
                 found++;
             }
@@ -92,10 +94,10 @@ namespace ValheimFrameBudget
 
         static void GuardAbort(List<CodeInstruction> code)
         {
-            System.Reflection.FieldInfo distant = AccessTools.Field(typeof(Player), "m_distantTeleport");
-            System.Reflection.MethodInfo keepWaiting = AccessTools.Method(typeof(TeleportGates), "KeepWaiting");
-            System.Reflection.MethodInfo findFloor = AccessTools.Method(typeof(ZoneSystem), "FindFloor");
-            System.Reflection.MethodInfo floorReady = AccessTools.Method(typeof(ArrivalFloor), "FloorReady");
+            FieldInfo distant = AccessTools.Field(typeof(Player), "m_distantTeleport");
+            MethodInfo keepWaiting = AccessTools.Method(typeof(TeleportGates), "KeepWaiting");
+            MethodInfo findFloor = AccessTools.Method(typeof(ZoneSystem), "FindFloor");
+            MethodInfo floorReady = AccessTools.Method(typeof(ArrivalFloor), "FloorReady");
             if (distant == null || keepWaiting == null)
             {
                 FrameBudgetPlugin.Log.LogError("[portal] Player.m_distantTeleport unavailable; give-up test unchanged");
@@ -103,11 +105,11 @@ namespace ValheimFrameBudget
             }
             // The floor search is FindFloor, or FloorReady once the arrival floor patch has
             // replaced it; only reads after it belong to the give-up test.
-            int floor = code.FindIndex(ins => (ins.opcode == System.Reflection.Emit.OpCodes.Call || ins.opcode == System.Reflection.Emit.OpCodes.Callvirt)
-                && (ins.operand as System.Reflection.MethodInfo == findFloor || ins.operand as System.Reflection.MethodInfo == floorReady));
+            int floor = code.FindIndex(ins => (ins.opcode == OpCodes.Call || ins.opcode == OpCodes.Callvirt)
+                && (ins.operand as MethodInfo == findFloor || ins.operand as MethodInfo == floorReady));
             List<CodeInstruction> reads = new List<CodeInstruction>();
             for (int i = floor + 1; floor >= 0 && i < code.Count; i++)
-                if (code[i].opcode == System.Reflection.Emit.OpCodes.Ldfld && code[i].operand as System.Reflection.FieldInfo == distant)
+                if (code[i].opcode == OpCodes.Ldfld && code[i].operand as FieldInfo == distant)
                     reads.Add(code[i]);
             if (reads.Count != 1)
             {
@@ -115,7 +117,7 @@ namespace ValheimFrameBudget
                 return;
             }
             // KeepWaiting takes the player the field was read from, which is already on the stack.
-            reads[0].opcode = System.Reflection.Emit.OpCodes.Call;
+            reads[0].opcode = OpCodes.Call;
             reads[0].operand = keepWaiting;
             TeleportGates.AbortGuarded = true;
         }
@@ -167,7 +169,7 @@ namespace ValheimFrameBudget
             int found = 0;
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Ldc_R4) continue;
+                if (ins.opcode != OpCodes.Ldc_R4) continue;
                 if (!(ins.operand is float)) continue;
                 float operand = (float)ins.operand;
                 // Exact float equality is used, unlike the cooldown patch, so only the literal
@@ -179,17 +181,17 @@ namespace ValheimFrameBudget
 
         internal static bool Replace(List<CodeInstruction> code, float value, string hookName)
         {
-            System.Reflection.MethodInfo hook = AccessTools.Method(typeof(TeleportGates), hookName);
+            MethodInfo hook = AccessTools.Method(typeof(TeleportGates), hookName);
             // A hook name that is not found changes nothing and returns false.
             if (hook == null) return false;
             foreach (CodeInstruction ins in code)
             {
-                if (ins.opcode != System.Reflection.Emit.OpCodes.Ldc_R4) continue;
+                if (ins.opcode != OpCodes.Ldc_R4) continue;
                 if (!(ins.operand is float)) continue;
                 float operand = (float)ins.operand;
                 // Only the first match is replaced; callers that need exactly one use Count first.
                 if (operand != value) continue;
-                ins.opcode = System.Reflection.Emit.OpCodes.Call;
+                ins.opcode = OpCodes.Call;
                 ins.operand = hook;
                 return true;
             }
