@@ -59,9 +59,9 @@ namespace ValheimFrameBudget
             if (gateSite < 0)
                 FrameBudgetPlugin.Log.LogWarning("[portal] send boost raises the round budget of " + budgetName +
                     " only: the round threshold in SendZDOs is not a comparison against a plain value; another mod has changed it");
-            else if (budgetName != 10240.ToString())
+            else if (budgetName != SendBoost.Vanilla.ToString())
                 FrameBudgetPlugin.Log.LogInfo("[portal] send window is " + budgetName + ", not the vanilla " +
-                    10240 + "; send boost multiplies what is there");
+                    SendBoost.Vanilla + "; send boost multiplies what is there");
             SendBoost.Applied = true;
             return code;
         }

@@ -35,7 +35,7 @@ namespace ValheimFrameBudget
                 if (!(limit.operand is float)) continue;
                 float value = (float)limit.operand;
                 // Approximately accepts a float that is close to but not exactly 2.
-                if (!Mathf.Approximately(value, 2f)) continue;
+                if (!Mathf.Approximately(value, TeleportCooldown.Vanilla)) continue;
                 limit.opcode = OpCodes.Call;
                 limit.operand = seconds;
                 found++;
@@ -54,7 +54,7 @@ namespace ValheimFrameBudget
 
     internal static class TeleportCooldown
     {
-        const float Vanilla = 2f;
+        internal const float Vanilla = 2f;
         internal static bool Applied { get; set; }
 
         // The configured cooldown, kept between 0.1 s and the vanilla 2 s.
